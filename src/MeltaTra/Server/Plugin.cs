@@ -444,7 +444,7 @@ namespace MeltaTra.Server
             }
             else
             {
-                ServerPlugin.LogWarning(string.Format("Plugin {0} will not be enabled. The 'EnableLog' element is not set in the config file '{1}'", tConfig.oType.Name, tConfig.strConfigPath));
+                ServerPlugin.LogWarning(string.Format("Plugin {0} log will not be enabled. The 'EnableLog' element is not set in the config file '{1}'", tConfig.oType.Name, tConfig.strConfigPath));
             }
         }
 
