@@ -1,7 +1,6 @@
 // Stand-in for the MeltaTra client SDK, which can't be had: only the types and members that
 // the plug-in framework and the example host use. It talks to the in-memory ServerPlugin
 // stand-in, not to a real server.
-using System;
 using MeltaTra.Client;
 
 namespace MeltaTra.Client.SDK
@@ -51,15 +50,15 @@ namespace MeltaTra.Client.SDK
         public bool Connect()
         {
             uint nPluginId = 0;
-            m_bConnected = (m_strHost == "localhost") && (m_nPort == ServerPlugin.GetPortNo())
+            bool bConnected = (m_strHost == "localhost") && (m_nPort == ServerPlugin.GetPortNo())
                 && (m_strPwd == ServerPlugin.GetPluginPwd())
                 && m_strUser.StartsWith("plugin_") && uint.TryParse(m_strUser.Substring(7), out nPluginId)
                 && ServerPlugin.IsRegistered(nPluginId);
-            if (m_bConnected)
+            if (bConnected)
             {
                 m_nPluginId = nPluginId;
             }
-            return m_bConnected;
+            return bConnected;
         }
 
         //The server's plug-in data folder
@@ -74,10 +73,6 @@ namespace MeltaTra.Client.SDK
         /// </summary>
         public void WaitForSysEvent()
         {
-            if (!m_bConnected)
-            {
-                throw new InvalidOperationException("Not connected");
-            }
             ServerPlugin.WaitForRequest(m_nPluginId, 5000);
         }
 
@@ -85,7 +80,6 @@ namespace MeltaTra.Client.SDK
         private int m_nPort;
         private string m_strUser;
         private string m_strPwd;
-        private bool m_bConnected;
         private uint m_nPluginId;
     }
 }

@@ -17,11 +17,9 @@ namespace MeltaTra.Client
         {
             lock (s_oLock)
             {
-                TPluginEntry oEntry = new TPluginEntry();
-                oEntry.strName = string.Format("{0} {1} {2}", strAssembly, strType, strInstance);
-                s_listPlugins.Add(oEntry);
+                s_listPlugins.Add(new TPluginEntry());
                 nPluginId = (uint)s_listPlugins.Count;
-                Log(string.Format("Registered plugin {0}: {1}", nPluginId, oEntry.strName));
+                Log(string.Format("Registered plugin {0}: {1} {2} {3}", nPluginId, strAssembly, strType, strInstance));
             }
             return TPCMReturnCode.TPCM_RESULT_OK;
         }
@@ -133,7 +131,6 @@ namespace MeltaTra.Client
 
         private class TPluginEntry
         {
-            public string strName;
             public TPCMPluginStatus oStatus = TPCMPluginStatus.TPCM_PLUGIN_STATUS_IDLE;
             public Queue<TPCMPluginRequest> oRequests = new Queue<TPCMPluginRequest>();
         }
