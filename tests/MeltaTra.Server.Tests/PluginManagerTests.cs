@@ -17,7 +17,8 @@ namespace MeltaTra.Server.Tests
         [Fact]
         public void DiscoverySkipsNonAssemblyAndMakesOneInstancePerSettingsFile()
         {
-            m_oHost.Id(6);
+            // Threads register in any order: wait for all six before counting.
+            Enumerable.Range(1, 6).Select(m_oHost.Id).ToArray();
             m_oHost.WaitFor(@"WARNING: Exception when loading assembly .*pluginBroken\.dll", 0);
             Assert.Equal(6, Regex.Matches(m_oHost.Log, "Registered plugin").Count);
         }

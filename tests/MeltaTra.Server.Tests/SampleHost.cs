@@ -102,7 +102,7 @@ namespace MeltaTra.Server.Tests
         {
             for (int i = 1; i <= m_nInstances; i++)
             {
-                ServerPlugin.SetPluginRequest(Id(i), TPCMPluginRequest.TPCM_PLUGIN_REQ_EXIT);
+                Post(i, TPCMPluginRequest.TPCM_PLUGIN_REQ_EXIT);
             }
         }
 
