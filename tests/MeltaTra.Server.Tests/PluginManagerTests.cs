@@ -15,11 +15,13 @@ namespace MeltaTra.Server.Tests
         }
 
         [Fact]
-        public void DiscoverySkipsNonAssemblyAndMakesOneInstancePerSettingsFile()
+        public void DiscoverySkipsBrokenAssembliesAndMakesOneInstancePerSettingsFile()
         {
             // Threads register in any order: wait for all six before counting.
             Enumerable.Range(1, 6).Select(m_oHost.Id).ToArray();
             m_oHost.WaitFor(@"WARNING: Exception when loading assembly .*pluginBroken\.dll", 0);
+            m_oHost.WaitFor(@"WARNING: Exception when loading types from assembly .*pluginMissingBase\.dll", 0);
+            m_oHost.WaitFor(@"WARNING: Exception when reading type Marked", 0);
             Assert.Equal(6, Regex.Matches(m_oHost.Log, "Registered plugin").Count);
         }
 

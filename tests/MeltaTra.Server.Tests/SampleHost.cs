@@ -1,9 +1,11 @@
 using System;
+using System.CodeDom.Compiler;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
 using MeltaTra.Client;
 using MeltaTra.Client.SDK;
+using Microsoft.CSharp;
 using Xunit;
 
 namespace MeltaTra.Server.Tests
@@ -22,6 +24,13 @@ namespace MeltaTra.Server.Tests
             string strBin = AppDomain.CurrentDomain.BaseDirectory;
             File.Copy(Path.Combine(strBin, "pluginSample.dll"), Path.Combine(Folder, "pluginSample.dll"));
             File.WriteAllText(Path.Combine(Folder, "pluginBroken.dll"), "not an assembly");
+            // Two plug-in assemblies that load but need an assembly that Init can't find: a type
+            // derives from it, or carries its attribute.
+            string strDependency = Path.Combine(Folder, "dependency", "Dependency.dll");
+            Directory.CreateDirectory(Path.GetDirectoryName(strDependency));
+            Compile(strDependency, "namespace Dependency { public class Base {} public class MarkAttribute : System.Attribute {} }");
+            Compile(Path.Combine(Folder, "pluginMissingBase.dll"), "public class Derived : Dependency.Base {}", strDependency);
+            Compile(Path.Combine(Folder, "pluginMissingAttribute.dll"), "[Dependency.Mark] public class Marked {}", strDependency);
             string strGood = File.ReadAllText(Path.Combine(strBin, "pluginSample_1.xml"));
             string[] rgSettings =
             {
@@ -95,6 +104,12 @@ namespace MeltaTra.Server.Tests
                 }
             }
             throw new Xunit.Sdk.XunitException("Not in the server log: " + strPattern + "\n" + ServerLog.Since(nMark));
+        }
+
+        private static void Compile(string strOutput, string strSource, params string[] rgReferences)
+        {
+            CompilerResults oResults = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters(rgReferences, strOutput), strSource);
+            Assert.Empty(oResults.Errors);
         }
 
         //Every instance needs an exit request, or its thread keeps the test run alive.

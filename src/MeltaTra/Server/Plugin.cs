@@ -168,15 +168,32 @@ namespace MeltaTra.Server
             //Get all the types from these assemblies
             foreach (Assembly oAssembly in s_listAssemblies)
             {
-                oTypes.AddRange(oAssembly.GetTypes());
+                // A type that needs a missing assembly makes GetTypes throw; the assembly is skipped.
+                try
+                {
+                    oTypes.AddRange(oAssembly.GetTypes());
+                }
+                catch (Exception e)
+                {
+                    ServerPlugin.LogWarning(string.Format("Exception when loading types from assembly {0} : {1}", oAssembly.Location, e.Message));
+                }
             }
 
             //Now find the types that are Event Handler Plugins
             List<Type> oPluginTypes = oTypes.FindAll(delegate(Type t)
             {
-                List<Type> listInterfaces = new List<Type>(t.GetInterfaces());
-                object[] attribs = t.GetCustomAttributes(typeof(EventHandlerDescription), true);
-                return ((attribs != null) && (attribs.Length > 0) && (listInterfaces.Contains(typeof(IEventHandlerPlugin))));
+                // An attribute from a missing assembly throws here; the type is skipped.
+                try
+                {
+                    List<Type> listInterfaces = new List<Type>(t.GetInterfaces());
+                    object[] attribs = t.GetCustomAttributes(typeof(EventHandlerDescription), true);
+                    return ((attribs != null) && (attribs.Length > 0) && (listInterfaces.Contains(typeof(IEventHandlerPlugin))));
+                }
+                catch (Exception e)
+                {
+                    ServerPlugin.LogWarning(string.Format("Exception when reading type {0} : {1}", t.FullName, e.Message));
+                    return false;
+                }
             });
 
             foreach (Type oType in oPluginTypes)
