@@ -12,8 +12,9 @@ namespace MeltaTra.Server.Tests
 {
     /// <summary>
     /// Does the server's part once for all manager tests: a plug-in folder with the sample plug-in,
-    /// a file that is no assembly and one settings file for each test, loaded by one Init. The
-    /// manager's assembly list is static, so a second Init would make every instance twice.
+    /// a file that is no assembly, two plug-ins that need a missing assembly and one settings file
+    /// for each test, loaded by one Init. The manager's assembly list is static, so a second Init
+    /// would make every instance twice.
     /// </summary>
     public class SampleHost : IDisposable
     {
